@@ -99,7 +99,7 @@ namespace SMSExpress
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(uri);
             request.Method = "POST";
             request.ContentType = "application/x-www-form-urlencoded";
-            request.Expect = "application/xml";
+            request.Accept = "application/xml";
             request.ContentLength = encodedXML.Length;
 
             using (StreamWriter writer = new StreamWriter(request.GetRequestStream()))
@@ -128,7 +128,7 @@ namespace SMSExpress
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(uri);
             request.Method = "POST";
             request.ContentType = "application/x-www-form-urlencoded";
-            request.Expect = "application/xml";
+            request.Accept = "application/xml";
             request.ContentLength = encodedXML.Length;
 
             using (StreamWriter writer = new StreamWriter(request.GetRequestStream()))
@@ -157,7 +157,7 @@ namespace SMSExpress
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(uri);
             request.Method = "POST";
             request.ContentType = "application/x-www-form-urlencoded";
-            request.Expect = "application/xml";
+            request.Accept = "application/xml";
             request.ContentLength = encodedXML.Length;
 
             using (StreamWriter writer = new StreamWriter(request.GetRequestStream()))
