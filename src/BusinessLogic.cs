@@ -273,7 +273,7 @@ namespace SMSExpress
                 // Add entries
                 foreach (ListViewItem row in entries)
                 {
-                    AddEntires(from, row.SubItems[0].Text, row.SubItems[1].Text, flash, type, deliverTime, writer);
+                    AddEntries(from, row.SubItems[0].Text, row.SubItems[1].Text, flash, type, deliverTime, writer);
                 }
             }
 
@@ -281,7 +281,7 @@ namespace SMSExpress
             return stringWriter.ToString();
         }
 
-        public static void AddEntires(String from, String phone, String message, string flash, string type, string deliverTime, XmlWriter writer)
+        public static void AddEntries(String from, String phone, String message, string flash, string type, string deliverTime, XmlWriter writer)
         {
             writer.WriteStartElement("entries");
 
