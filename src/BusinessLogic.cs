@@ -311,7 +311,7 @@ namespace SMSExpress
             XmlDocument xmlDocResult = new XmlDocument();
 
             xmlDocResult.LoadXml(xmlString);
-            string resultXml = Convert.ToString(xmlDocResult.OuterXml);
+            string resultXml = xmlDocResult.OuterXml;
 
             string encodedXML = string.Format("xmldata={0}", HttpUtility.UrlEncode(resultXml, iso));
 
