@@ -1,11 +1,8 @@
 using System;
-using System.CodeDom.Compiler;
 using System.Data;
-using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Runtime.CompilerServices;
 using System.Text;
 using System.Web;
 using System.Windows.Forms;
